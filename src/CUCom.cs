@@ -56,9 +56,6 @@ public class CUCom
         serialPort1.StopBits = StopBits.One;
         serialPort1.Handshake = Handshake.None; // Without hardware data flow control
         serialPort1.ReadBufferSize = 2048;
-        // With a threshold of 1 the DataReceived event fires on every byte. The reads here poll
-        // one byte at a time and do not depend on that event.
-        serialPort1.ReceivedBytesThreshold = 1;
         // Each single-byte Read throws TimeoutException after 2 s of silence, so a missing reply
         // fails the frame instead of blocking forever.
         serialPort1.ReadTimeout = 2000;// Set read timeout to 2 sec

@@ -83,6 +83,45 @@ namespace serial {
     }
 
     /// <summary>
+    /// The update run of "Начать обновление": finds the board, refuses one whose PCB or loader
+    /// version is not supported, writes the checked images and closes the link.
+    /// </summary>
+    private unsafe void OnUpdate() {
+      int pcb_ver, ldr_ver, sft_ver;
+      string error = null;
+      if( UCom.UComConnect() != 0 ) {
+        error = "Прибор не найден !";
+      } else if( UCom.CmdGetDeviceInfo( &pcb_ver, &ldr_ver, &sft_ver ) != 0 ) {
+        error = "Невозможно прочитать версию прибора !";
+      } else if( !UpdateConfig.IsCompatiblePcb( pcb_ver ) ) {
+        error = "Данная версия платы не поддерживается !";
+      } else if( !UpdateConfig.IsCompatibleLdr( ldr_ver ) ) {
+        error = "Данная версия загрузчика не поддерживается !";
+      }
+      if( error != null ) {
+        if( UCom.is_connected ) {
+          UCom.UComDisconnect();
+        }
+        listBox1.Items.Add( error );
+        MessageBox.Show( error, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error );
+        return;
+      }
+      if( checkBox1.Checked ) {
+        OnMcuFlashUpdate();
+      }
+      if( checkBox2.Checked ) {
+        OnDataFlashUpdate( 1 );
+      }
+      if( checkBox3.Checked ) {
+        OnDataFlashUpdate( 2 );
+      }
+      if( checkBox4.Checked ) {
+        OnDataFlashUpdate( 3 );
+      }
+      UCom.UComDisconnect();
+    }
+
+    /// <summary>
     /// Writes the bundled firmware, marks it with new_sft_version, then applies any requested
     /// settings resets and reports the result. It runs on the UI thread, so the window responds
     /// only through the explicit Refresh and progress updates.
