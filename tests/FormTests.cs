@@ -15,7 +15,7 @@ public class FormTests {
     using( Timer closer = new Timer() ) {
       closer.Interval = 200;
       closer.Tick += delegate {
-        foreach( Form open in Application.OpenForms.Cast<Form>().Where( open => open != form ).ToArray() ) {
+        foreach( Form open in Application.OpenForms.Cast<Form>().Where( other => other != form ).ToArray() ) {
           open.Close();
         }
       };
