@@ -99,9 +99,8 @@ namespace serial {
         error = "Данная версия загрузчика не поддерживается !";
       }
       if( error != null ) {
-        if( UCom.is_connected ) {
-          UCom.UComDisconnect();
-        }
+        // Closes the link where the board was found; without a link it does nothing.
+        UCom.UComDisconnect();
         listBox1.Items.Add( error );
         MessageBox.Show( error, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error );
         return;
