@@ -168,12 +168,12 @@ namespace serial {
       update_data_flash.UCom = UCom;
       update_data_flash.messenger.WriteLineHandler += OnUpdateDataFlashTracer;
       update_data_flash.messenger.mode = update_config.debug_level;
-      // Each reset request assigns ucom, replacing any earlier failure code, so the final message
-      // reflects only the last operation.
-      if( update_config.request_reset_adv_user_settings == reset ) {
+      // The reset requests are sent only after a successful firmware write; a failure skips them
+      // and is what the final message reports.
+      if( ucom == 0 && update_config.request_reset_adv_user_settings == reset ) {
         ucom = update_data_flash.SetFlag1( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
       }
-      if( update_config.request_reset_user_settings == reset ) {
+      if( ucom == 0 && update_config.request_reset_user_settings == reset ) {
         ucom = update_data_flash.SetFlag2( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
       }
       if( ucom == 0 ) {
