@@ -92,7 +92,6 @@ public class CUCom
     {
         // Sends the bare one-byte device address as the probe. This byte has no frame or checksum.
         byte ret_val;
-        Exception err = null;
 
         if (messenger.mode >= 2) { messenger.WriteLine("Execute function UComIdTx"); }
         ucom_buf[0] = this.device_id;
@@ -103,8 +102,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            err = ex;
-            if (messenger.mode >= 1) { messenger.WriteLine("Error:" + err.Message); }
+            if (messenger.mode >= 1) { messenger.WriteLine("Error:" + ex.Message); }
             ret_val = 0x01;
         }
         return (ret_val);
@@ -116,11 +114,9 @@ public class CUCom
     /// <returns>Error code where 0 is success</returns>
     private byte UComIdAckRx()
     {
-        Exception err = null;
         int i;
         int cnt, cret;
         string sn_str = null;
-        Encoding ascii = null;
 
         if (messenger.mode >= 2) { messenger.WriteLine("Execute function UComIdAckRx"); }
         // The ID reply is 9 bytes: the address, six ASCII serial-number digits and a checksum over
@@ -138,8 +134,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            err = ex;
-            if (messenger.mode >= 1) { messenger.WriteLine("Error: " + err.Message); }
+            if (messenger.mode >= 1) { messenger.WriteLine("Error: " + ex.Message); }
             return (0x01);
         }
         if (messenger.mode >= 3)
@@ -165,8 +160,7 @@ public class CUCom
         {
             device_info_sn[i] = ucom_buf[(i + 1)];
         }
-        ascii = Encoding.ASCII;
-        sn_str = ascii.GetString(device_info_sn);
+        sn_str = Encoding.ASCII.GetString(device_info_sn);
         try
         {
             // Any non-numeric byte makes this throw FormatException, so an ASCII reply that does
@@ -191,12 +185,11 @@ public class CUCom
     private byte UComFrameRx(byte[] _data, int _data_size)
     {
         int i;
-        Exception err = null;
         int cnt, cret;
 
         if (messenger.mode >= 3) { messenger.WriteLine("Execute function UComFrameRx"); }
         // The count is payload plus 8. Example: a 1-byte status reply is 9 bytes on the wire.
-        cnt = (int)(_data_size + 8);// COM port data
+        cnt = _data_size + 8;// COM port data
         try
         {
             cret = 0;
@@ -209,8 +202,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            err = ex;
-            if (messenger.mode >= 1) { messenger.WriteLine("Error: " + err.Message); }
+            if (messenger.mode >= 1) { messenger.WriteLine("Error: " + ex.Message); }
             return (0x01);
         }
         if (this.messenger.mode >= 3)
@@ -252,7 +244,6 @@ public class CUCom
     private byte UComFrameTx(byte[] _data, int _data_size)
     {
         int i, cnt;
-        Exception err = null;
 
         if (messenger.mode >= 3) { messenger.WriteLine("Execute function UComFrameTx"); }
         // Stale input is dropped before each send so that the next UComFrameRx starts on the reply
@@ -260,7 +251,7 @@ public class CUCom
         serialPort1.DiscardInBuffer();
         // The frame is payload plus header plus checksum. Example: a 264-byte dflash write becomes
         // a 272-byte frame.
-        cnt = (int)(_data_size + 8);// COM port data
+        cnt = _data_size + 8;// COM port data
         ucom_buf[0] = device_id;
         for (i = 0; i != device_info_sn.Length; i++)// Copy device serial number
         {
@@ -275,8 +266,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            err = ex;
-            if (messenger.mode >= 1) { messenger.WriteLine("Error: " + err.Message); }
+            if (messenger.mode >= 1) { messenger.WriteLine("Error: " + ex.Message); }
             return (0x01);
         }
         if (messenger.mode >= 3)
@@ -360,8 +350,6 @@ public class CUCom
     {
         byte err_code;
         bool opened = true;
-        Exception open_err = null;
-        Exception close_err = null;
 
         // PortName may only be set while the port is closed. A failed try closes the port before
         // the next name is set.
@@ -373,8 +361,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            open_err = ex;
-            if (messenger.mode >= 2) { messenger.WriteLine("Error:" + open_err.Message); }
+            if (messenger.mode >= 2) { messenger.WriteLine("Error:" + ex.Message); }
             opened = false;
         }
         if (opened)
@@ -407,8 +394,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            close_err = ex;
-            if (messenger.mode >= 2) { messenger.WriteLine("Error:" + close_err.Message); }
+            if (messenger.mode >= 2) { messenger.WriteLine("Error:" + ex.Message); }
         }
         return (1);
     }
@@ -504,7 +490,6 @@ public class CUCom
     public byte UComDisconnect()
     {
         byte err_code;
-        Exception err = null;
 
         if (messenger.mode >= 2) { messenger.WriteLine("Execute function UComDisconnect"); }
         if (this.is_connected == false)// Check if link is not connected by now
@@ -520,8 +505,7 @@ public class CUCom
         }
         catch (Exception ex)
         {
-            err = ex;
-            if (messenger.mode >= 2) { messenger.WriteLine("Error:" + err.Message); }
+            if (messenger.mode >= 2) { messenger.WriteLine("Error:" + ex.Message); }
             // If Close throws, is_connected stays true.
             return (1);
         }
@@ -675,7 +659,6 @@ public class CUCom
     /// <param name="_sector">_sector.</param>
     public byte CmdMcuFlashEraseSector(byte _sector)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -686,8 +669,7 @@ public class CUCom
         buf = new byte[buf_size];
         buf[0] = _sector;
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -701,7 +683,6 @@ public class CUCom
     /// <param name="_data_size">Data size for transmission or recieving.</param>
     public byte CmdMcuFlashWrite(byte _sector, int _addr, byte[] _data, int _data_offset, int _data_size)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -721,8 +702,7 @@ public class CUCom
         // _data_size must be at most 256, or the copy overruns buf and throws.
         Array.Copy(_data, _data_offset, buf, 5, _data_size);
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -732,7 +712,6 @@ public class CUCom
     /// <param name="_addr">_addr.</param>
     public byte CmdMcuFlashReadInit(int _addr)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -746,8 +725,7 @@ public class CUCom
         buf[2] = (byte)((_addr & 0x00FF0000) >> 16);
         buf[3] = (byte)((_addr & 0xFF000000) >> 24);
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -758,7 +736,6 @@ public class CUCom
     /// <param name="_data_size">Data size for transmission or recieving.</param>
     public byte CmdMcuFlashRead(byte[] _data, int _data_size)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -771,8 +748,7 @@ public class CUCom
         buf = new byte[buf_size];
         err_code = ExecCmd(CUComCmdType.DATA_RX, command_code, buf, buf_size);
         Array.Copy(buf, 0, _data, 0, _data_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -785,7 +761,6 @@ public class CUCom
     /// <param name="_data_size">Data size for transmission or recieving.</param>
     public byte CmdDFlashWrite(int _addr, byte[] _data, int _data_offset, int _data_size)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -806,8 +781,7 @@ public class CUCom
         buf[7] = (byte)((_data_size & 0xFF000000) >> 24);
         Array.Copy(_data, _data_offset, buf, 8, _data_size);
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -818,7 +792,6 @@ public class CUCom
     /// <param name="_data_size">Data size for transmission or recieving.</param>
     public byte CmdDFlashReadInit(int _addr, int _data_size)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -836,8 +809,7 @@ public class CUCom
         buf[6] = (byte)((_data_size & 0x00FF0000) >> 16);
         buf[7] = (byte)((_data_size & 0xFF000000) >> 24);
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -848,7 +820,6 @@ public class CUCom
     /// <param name="_data_size">Data size for transmission or recieving.</param>
     public byte CmdDFlashRead(byte[] _data, int _data_size)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -859,8 +830,7 @@ public class CUCom
         buf = new byte[buf_size];
         err_code = ExecCmd(CUComCmdType.DATA_RX, command_code, buf, buf_size);
         Array.Copy(buf, 0, _data, 0, _data_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -869,7 +839,6 @@ public class CUCom
     /// <returns>Error code where 0 is success</returns>
     public byte CmdPldCfgStart()
     {
-        byte ret_val;
         int buf_size;
         byte[] buf = null;
         byte err_code;
@@ -879,8 +848,7 @@ public class CUCom
         buf_size = 0x1;
         buf = new byte[buf_size];
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -891,7 +859,6 @@ public class CUCom
     /// <param name="_data_size">Data size for transmission or recieving.</param>
     public byte CmdPldCfgWriteBlock(byte[] _data, int _data_size)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -907,8 +874,7 @@ public class CUCom
         buf[3] = (byte)((_data_size & 0xFF000000) >> 24);
         Array.Copy(_data, 0, buf, 4, _data_size);
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -918,7 +884,6 @@ public class CUCom
     /// <param name="_config_status">Pointer to status data.</param>
     public unsafe byte CmdPldCfgStatus(byte* _config_status)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -929,8 +894,7 @@ public class CUCom
         buf = new byte[buf_size];
         err_code = ExecCmd(CUComCmdType.DATA_RX, command_code, buf, buf_size);
         *_config_status = buf[0];
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -942,7 +906,6 @@ public class CUCom
     /// <param name="_sft_ver">Pointer to Soft version storing variable.</param>
     public unsafe byte CmdGetDeviceInfo(int* _pcb_ver, int* _ldr_ver, int* _sft_ver)
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -954,31 +917,30 @@ public class CUCom
         // The reply is three little-endian 32-bit words at offsets 0, 4 and 8. Each is assembled
         // high byte first by shifting.
         err_code = ExecCmd(CUComCmdType.DATA_RX, command_code, buf, buf_size);
-        *_pcb_ver = (int)buf[3];
+        *_pcb_ver = buf[3];
         *_pcb_ver = *_pcb_ver << 8;
-        *_pcb_ver += (int)buf[2];
+        *_pcb_ver += buf[2];
         *_pcb_ver = *_pcb_ver << 8;
-        *_pcb_ver += (int)buf[1];
+        *_pcb_ver += buf[1];
         *_pcb_ver = *_pcb_ver << 8;
-        *_pcb_ver += (int)buf[0];
+        *_pcb_ver += buf[0];
 
-        *_ldr_ver = (int)buf[7];
+        *_ldr_ver = buf[7];
         *_ldr_ver = *_ldr_ver << 8;
-        *_ldr_ver += (int)buf[6];
+        *_ldr_ver += buf[6];
         *_ldr_ver = *_ldr_ver << 8;
-        *_ldr_ver += (int)buf[5];
+        *_ldr_ver += buf[5];
         *_ldr_ver = *_ldr_ver << 8;
-        *_ldr_ver += (int)buf[4];
+        *_ldr_ver += buf[4];
 
-        *_sft_ver = (int)buf[11];
+        *_sft_ver = buf[11];
         *_sft_ver = *_sft_ver << 8;
-        *_sft_ver += (int)buf[10];
+        *_sft_ver += buf[10];
         *_sft_ver = *_sft_ver << 8;
-        *_sft_ver += (int)buf[9];
+        *_sft_ver += buf[9];
         *_sft_ver = *_sft_ver << 8;
-        *_sft_ver += (int)buf[8];
-        ret_val = (byte)err_code;
-        return (ret_val);
+        *_sft_ver += buf[8];
+        return (err_code);
     }
 
     /// <summary>
@@ -987,7 +949,6 @@ public class CUCom
     /// <returns>Error code where 0 is success.</returns>
     public byte CmdUComDisconnect()
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -998,8 +959,7 @@ public class CUCom
         buf = new byte[buf_size];
         buf[0] = 0x00;
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 
     /// <summary>
@@ -1008,7 +968,6 @@ public class CUCom
     /// <returns>Error code where 0 is success.</returns>
     public byte CmdUComExit()
     {
-        byte ret_val;
         byte[] buf = null;
         int buf_size;
         byte err_code;
@@ -1019,7 +978,6 @@ public class CUCom
         buf = new byte[buf_size];
         buf[0] = 0x00;
         err_code = ExecCmd(CUComCmdType.DATA_TX, command_code, buf, buf_size);
-        ret_val = (byte)err_code;
-        return (ret_val);
+        return (err_code);
     }
 }
