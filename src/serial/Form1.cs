@@ -27,7 +27,7 @@ namespace serial {
     /// If any step throws, the finally block disposes the form before the exception propagates.
     /// </summary>
     public Form1() {
-      bool back = false;
+      bool constructed = false;
       try {
         InitializeComponent();
         UpdateConfig = new CUpdateConfig();
@@ -45,9 +45,9 @@ namespace serial {
           checkBox4.AutoCheck = false;
         }
         PrintWelcomeMessage();
-        back = true;
+        constructed = true;
       } finally {
-        if( !back ) {
+        if( !constructed ) {
           base.Dispose( true );
         }
       }
@@ -126,42 +126,41 @@ namespace serial {
     /// only through the explicit Refresh and progress updates.
     /// </summary>
     private void OnMcuFlashUpdate() {
-      bool reset = true;
-      byte ucom;
+      byte err_code;
       CUpdateMcuFlash update_mcu_flash = null;
 
       CUpdateConfig update_config = null;
       // A new config object is created for each run, so the image data is not kept between runs.
       update_config = new CUpdateConfig();
-      ucom = update_config.UpdateMcuProgInit();
+      err_code = update_config.UpdateMcuProgInit();
       update_mcu_flash = new CUpdateMcuFlash();
       update_mcu_flash.UCom = UCom;
       update_mcu_flash.messenger.WriteLineHandler += OnUpdateMcuFlashTracer;
       update_mcu_flash.messenger.mode = update_config.debug_level;
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         listBox1.Items.Add( "Выполняется запись микропрограммы..." );
         listBox1.Refresh();
-        ucom = update_mcu_flash.Start( update_config.mcu_prog_data, update_config.mcu_prog_data_size );
+        err_code = update_mcu_flash.Start( update_config.mcu_prog_data, update_config.mcu_prog_data_size );
       }
       // Collapses any failure code to 1 so the checks below only test for 0.
-      if( ucom != 0 ) {
-        ucom = 1;
+      if( err_code != 0 ) {
+        err_code = 1;
       }
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         progressBar1.Maximum = update_mcu_flash.steps_total;
-        while( ucom == 0 && update_mcu_flash.steps_remains > 0 ) {
-          ucom = update_mcu_flash.Step();
+        while( err_code == 0 && update_mcu_flash.steps_remains > 0 ) {
+          err_code = update_mcu_flash.Step();
           // Steps done equals total minus remaining, which never exceeds Maximum.
           progressBar1.Value = update_mcu_flash.steps_total - update_mcu_flash.steps_remains;
         }
-        if( ucom != 0 ) {
+        if( err_code != 0 ) {
           listBox1.Items.Add( "Ошибка передачи данных !" );
           MessageBox.Show( "Ошибка передачи данных !", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error );
         }
       }
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         // The version mark is written only after every block has been verified.
-        ucom = update_mcu_flash.Finish( update_config.new_sft_version );
+        err_code = update_mcu_flash.Finish( update_config.new_sft_version );
       }
       CUpdateDataFlash update_data_flash = null;
       update_data_flash = new CUpdateDataFlash();
@@ -170,13 +169,13 @@ namespace serial {
       update_data_flash.messenger.mode = update_config.debug_level;
       // The reset requests are sent only after a successful firmware write; a failure skips them
       // and is what the final message reports.
-      if( ucom == 0 && update_config.request_reset_adv_user_settings == reset ) {
-        ucom = update_data_flash.SetFlag1( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
+      if( err_code == 0 && update_config.request_reset_adv_user_settings ) {
+        err_code = update_data_flash.SetFlag1( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
       }
-      if( ucom == 0 && update_config.request_reset_user_settings == reset ) {
-        ucom = update_data_flash.SetFlag2( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
+      if( err_code == 0 && update_config.request_reset_user_settings ) {
+        err_code = update_data_flash.SetFlag2( CUpdateDataFlash.CFlagType.FLAG_RESET_REQUEST );
       }
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         listBox1.Items.Add( "Операция успешно завершена" );
       } else {
         listBox1.Items.Add( "Невозможно выполнить обновление !" );
@@ -188,41 +187,41 @@ namespace serial {
     /// as the completion mark.
     /// </summary>
     private void OnDataFlashUpdate( byte _cfg_n ) {
-      byte ucom;
+      byte err_code;
       CUpdateDataFlash update_data_flash = null;
 
       CUpdateConfig update_config = null;
       update_config = new CUpdateConfig();
-      ucom = update_config.UpdatePldCfgInit( _cfg_n );
+      err_code = update_config.UpdatePldCfgInit( _cfg_n );
       update_data_flash = new CUpdateDataFlash();
       update_data_flash.UCom = UCom;
       update_data_flash.messenger.WriteLineHandler += OnUpdateDataFlashTracer;
       update_data_flash.messenger.mode = update_config.debug_level;
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         listBox1.Items.Add( "Выполняется запись конфигурации " + _cfg_n + "..." );
         listBox1.Refresh();
-        ucom = update_data_flash.Start( update_config.pld_cfg_data, update_config.pld_cfg_data_size, _cfg_n );
+        err_code = update_data_flash.Start( update_config.pld_cfg_data, update_config.pld_cfg_data_size, _cfg_n );
       }
-      if( ucom != 0 ) {
-        ucom = 1;
+      if( err_code != 0 ) {
+        err_code = 1;
       }
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         progressBar1.Maximum = update_data_flash.steps_total;
-        while( ucom == 0 && update_data_flash.steps_remains > 0 ) {
-          ucom = update_data_flash.Step();
+        while( err_code == 0 && update_data_flash.steps_remains > 0 ) {
+          err_code = update_data_flash.Step();
           progressBar1.Value = update_data_flash.steps_total - update_data_flash.steps_remains;
         }
-        if( ucom != 0 ) {
+        if( err_code != 0 ) {
           listBox1.Items.Add( "Ошибка передачи данных !" );
           MessageBox.Show( "Ошибка передачи данных !", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error );
         }
       }
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         // The mark holds the byte count written, so the device side can tell a complete image from
         // a cleared area with mark 0.
-        ucom = update_data_flash.Finish( (uint)update_config.pld_cfg_data_size, _cfg_n );
+        err_code = update_data_flash.Finish( (uint)update_config.pld_cfg_data_size, _cfg_n );
       }
-      if( ucom == 0 ) {
+      if( err_code == 0 ) {
         listBox1.Items.Add( "Операция успешно завершена" );
       } else {
         listBox1.Items.Add( "Невозможно выполнить обновление !" );
