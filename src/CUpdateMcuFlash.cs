@@ -77,14 +77,11 @@ public class CUpdateMcuFlash
     private int McuFlashAddrToSector(int _addr)
     {
         int sector;
-        Tsector_info info = null;
-        Tsector_info[] sectors_array = null;
+        Tsector_info info;
 
-        sectors_array = SectorInfo.data;
-        info = null;
-        for (sector = 0; sector < sectors_array.Length; sector++)
+        for (sector = 0; sector < SectorInfo.data.Length; sector++)
         {
-            info = sectors_array[sector];
+            info = SectorInfo.data[sector];
             if ((_addr >= info.start_addr) && (_addr < (info.start_addr + info.size)))
             {
                 return (info.sector_number);

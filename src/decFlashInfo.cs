@@ -35,27 +35,25 @@ public class CLpc2368SectorInfo
     public Tsector_info[] data;
     public CLpc2368SectorInfo()
     {
-        Tsector_info[] sector_array = null;
-        sector_array = new Tsector_info[19];
-        sector_array[0] = new Tsector_info(9, 65536, 32768);
-        sector_array[1] = new Tsector_info(10, 98304, 32768);
-        sector_array[2] = new Tsector_info(11, 131072, 32768);
-        sector_array[3] = new Tsector_info(12, 163840, 32768);
-        sector_array[4] = new Tsector_info(13, 196608, 32768);
-        sector_array[5] = new Tsector_info(14, 229376, 32768);
-        sector_array[6] = new Tsector_info(15, 262144, 32768);
-        sector_array[7] = new Tsector_info(16, 294912, 32768);
-        sector_array[8] = new Tsector_info(17, 327680, 32768);
-        sector_array[9] = new Tsector_info(18, 360448, 32768);
-        sector_array[10] = new Tsector_info(19, 393216, 32768);
-        sector_array[11] = new Tsector_info(20, 425984, 32768);
-        sector_array[12] = new Tsector_info(21, 458752, 32768);
-        sector_array[13] = new Tsector_info(22, 491520, 4096);
-        sector_array[14] = new Tsector_info(23, 495616, 4096);
-        sector_array[15] = new Tsector_info(24, 499712, 4096);
-        sector_array[16] = new Tsector_info(25, 503808, 4096);
-        sector_array[17] = new Tsector_info(26, 507904, 4096);
-        sector_array[18] = new Tsector_info(27, 512000, 4096);
-        data = sector_array;
+        data = new Tsector_info[19];
+        data[0] = new Tsector_info(9, 65536, 32768);
+        data[1] = new Tsector_info(10, 98304, 32768);
+        data[2] = new Tsector_info(11, 131072, 32768);
+        data[3] = new Tsector_info(12, 163840, 32768);
+        data[4] = new Tsector_info(13, 196608, 32768);
+        data[5] = new Tsector_info(14, 229376, 32768);
+        data[6] = new Tsector_info(15, 262144, 32768);
+        data[7] = new Tsector_info(16, 294912, 32768);
+        data[8] = new Tsector_info(17, 327680, 32768);
+        data[9] = new Tsector_info(18, 360448, 32768);
+        data[10] = new Tsector_info(19, 393216, 32768);
+        data[11] = new Tsector_info(20, 425984, 32768);
+        data[12] = new Tsector_info(21, 458752, 32768);
+        data[13] = new Tsector_info(22, 491520, 4096);
+        data[14] = new Tsector_info(23, 495616, 4096);
+        data[15] = new Tsector_info(24, 499712, 4096);
+        data[16] = new Tsector_info(25, 503808, 4096);
+        data[17] = new Tsector_info(26, 507904, 4096);
+        data[18] = new Tsector_info(27, 512000, 4096);
     }
 }
